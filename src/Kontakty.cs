@@ -170,6 +170,7 @@ namespace co_zpracování
             dt.Columns.Add("PorKont", System.Type.GetType("System.Int16"));
             dt.Columns.Add("DatumOdSkutecne", System.Type.GetType("System.DateTime"));
             dt.Columns.Add("DatumDoSkutecne", System.Type.GetType("System.DateTime"));
+            dt.Columns.Add("DatumOdSystemove", System.Type.GetType("System.DateTime"));
             dt.Columns.Add("DatumDoSystemove", System.Type.GetType("System.DateTime"));
             dt.Columns.Add("DatumDalsiSchuzka", System.Type.GetType("System.DateTime"));
             dt.Columns.Add("ID_VyslSetr", System.Type.GetType("System.Byte"));

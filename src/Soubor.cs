@@ -201,10 +201,6 @@ namespace co_zpracování
         /// </summary>
         public string HledejSoubor()
         {
-            // An empty unprocessed folder ends the search here; the source folder is not examined.
-            if (Directory.GetFiles(AdrNezprac).Length == 0)
-                throw new FileNotFoundException("Nebyl nalezen žádný soubor ke zpracování.");
-
             string path;
             string[] GFiles = Directory.GetFiles(AdrNezprac, "*.slogcr");
 
