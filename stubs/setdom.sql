@@ -2,6 +2,7 @@
 -- one function for each stored procedure that the jobs call (stubs/Oracle.ManagedDataAccess calls
 -- SETDOM.Name as setdom.name). Table names come from TabulkaGetNazev; unquoted names in the code's SQL
 -- fold to lower case, so the functions fold them the same way. Values go in as parameters.
+SET client_min_messages = warning;
 DROP SCHEMA IF EXISTS setdom CASCADE;
 CREATE SCHEMA setdom;
 
