@@ -9,4 +9,4 @@ read -r verze cluster port stav _ < <(pg_lsclusters -h | head -n 1)
 pg() { runuser -u postgres -- psql -p "$port" -v ON_ERROR_STOP=1 -qAt "$@"; }
 [ -n "$(pg -c "SELECT 1 FROM pg_roles WHERE rolname = 'setdom'")" ] || pg -c "CREATE ROLE setdom LOGIN PASSWORD 'setdom'"
 [ -n "$(pg -c "SELECT 1 FROM pg_database WHERE datname = 'setdom'")" ] || pg -c "CREATE DATABASE setdom OWNER setdom"
-pg -d setdom -c "SET ROLE setdom" -f setdom.sql
+pg -d setdom -c "SET ROLE setdom" -f - < setdom.sql
