@@ -82,10 +82,8 @@ BEGIN
     EXECUTE format('DELETE FROM setdom.%I WHERE soubor = $1', setdom.tabulka(nazevtabulky)) USING psoubor;
 END $$;
 
-CREATE FUNCTION setdom.smazat_audittrail_chyby_soubor(nazevtabulky text, psoubor text) RETURNS void LANGUAGE plpgsql AS $$
-BEGIN
-    EXECUTE format('DELETE FROM setdom.%I WHERE soubor = $1', setdom.tabulka(nazevtabulky)) USING psoubor;
-END $$;
+CREATE FUNCTION setdom.smazat_audittrail_chyby_soubor(nazevtabulky text, psoubor text) RETURNS void LANGUAGE sql AS
+$$ SELECT setdom.smazat_audittrail_soubor(nazevtabulky, psoubor) $$;
 
 CREATE FUNCTION setdom.pagina_upsert_p(pnazevtabulky text, ppk text, pcisbytu smallint, pcisobec integer,
     pid_vyslsetr smallint, pid_vyslsetr_pred smallint, pmodul text, pnazobec text, pobdzar smallint,
