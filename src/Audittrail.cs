@@ -26,8 +26,7 @@ namespace co_zpracování
 		/// <param name="Psw">Heslo uživatele</param>
 		public Audittrail(string Id, string Psw)
 		{
-			// The connection is only built here, not opened. TabulkaGetNazev needs it to be open
-			// already.
+			// The connection is only built here, not opened. The methods open it when they need it.
 			_ConnStr = string.Format("data Source=dbserver.example;User Id={0}; Password={1};", Id, Psw);
 			conn = new OracleConnection(_ConnStr);
 		}
@@ -68,11 +67,10 @@ namespace co_zpracování
 			OracleCommand cmd = new OracleCommand(SQL, conn);
 			cmd.Parameters.Add(new OracleParameter("uloha", uloha));
 			// With no matching row ExecuteScalar returns null, and that is reported as a task
-			// missing in Oracle.
+			// missing in Oracle. ExecuteScalar needs an open connection, so it is opened here.
+			ConnOpen();
 			object vysledek = cmd.ExecuteScalar();
 			string prefix = vysledek == null ? null : vysledek.ToString();
-			// ExecuteScalar needs an open connection, and this method never opens it, so callers
-			// must call ConnOpen first.
 			if (prefix == null)
 			{
 				throw new Exception("Úloha není založena v Oraclu.");

@@ -25,8 +25,7 @@ namespace co_zpracování
 		/// <param name="Psw">Heslo uživatele</param>
 		public AudittrailChyba(string Id, string Psw)
 		{
-			// Only builds the connection. The connection must be opened before TabulkaGetNazev
-			// runs.
+			// Only builds the connection. The methods open it when they need it.
 			_ConnStr = string.Format("data Source=dbserver.example;User Id={0}; Password={1};", Id, Psw);
 			conn = new OracleConnection(_ConnStr);
 		}
@@ -63,7 +62,8 @@ namespace co_zpracování
 			OracleCommand cmd = new OracleCommand(SQL, conn);
 			cmd.Parameters.Add(new OracleParameter("uloha", uloha));
 			// No matching row gives null, which is reported as a task missing in Oracle. The
-			// connection must already be open.
+			// connection is opened here when it is closed.
+			ConnOpen();
 			object vysledek = cmd.ExecuteScalar();
 			string prefix = vysledek == null ? null : vysledek.ToString();
 			if (prefix == null)

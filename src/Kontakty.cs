@@ -43,6 +43,7 @@ namespace co_zpracování
             cmd.Parameters.Add(new OracleParameter("uloha", uloha));
             // The task code must exist in setdom.uloha. Without a prefix no table name can be
             // formed, so this throws.
+            ConnOpen();
             prefixUlohy = cmd.ExecuteScalar()?.ToString();
             if (prefixUlohy == null) throw new Exception("Úloha není založena v Oraclu");
             cmd.Parameters.Clear();
@@ -303,8 +304,7 @@ namespace co_zpracování
         public void VytvoritTabulku(string uloha, int rok, byte kvartal, RoleEnum PuvodDat)
         {
             string TabNazev = TabulkaGetNazev(uloha, rok, kvartal, PuvodDat);
-            // The table name comes from TabulkaGetNazev, which uses conn, so the connection must
-            // already be usable before this call.
+            // The table name comes from TabulkaGetNazev, which opens conn when it is closed.
             VytvoritTabulku(TabNazev);
         }
         public void VytvoritTabulku(string TabNazev)

@@ -86,10 +86,9 @@ namespace co_zpracování
             string id = TextBox_Id.Text;
             string psw = passwordBox.Password;
             int pocetAsync;
-            // An empty box or zero falls back to five parallel jobs. The box accepts only digits,
-            // but a value beyond int range still makes Convert.ToInt32 throw here, outside the try
-            // block.
-            if (TextBox_PocetAsync.Text == "" || Convert.ToInt32(TextBox_PocetAsync.Text) == 0)
+            // An empty box, zero, pasted text that is not a number or a value beyond int range
+            // falls back to five parallel jobs.
+            if (!int.TryParse(TextBox_PocetAsync.Text, out pocetAsync) || pocetAsync == 0)
             {
                 pocetAsync = 5;
             } else pocetAsync = Convert.ToInt32(TextBox_PocetAsync.Text);
@@ -258,7 +257,7 @@ namespace co_zpracování
             string id = TextBox_Id.Text;
             string psw = passwordBox.Password;
             int pocetAsync;
-            if (TextBox_PocetAsync.Text == "" || Convert.ToInt32(TextBox_PocetAsync.Text) == 0) {
+            if (!int.TryParse(TextBox_PocetAsync.Text, out pocetAsync) || pocetAsync == 0) {
                 pocetAsync = 5;
             }
             else pocetAsync = Convert.ToInt32(TextBox_PocetAsync.Text);
@@ -431,7 +430,7 @@ namespace co_zpracování
 
         /// <summary>
         /// The current run is not interrupted; the cycle only stops scheduling further ticks after
-        /// it ends.
+        /// it ends. Between runs the waiting timer is stopped as with STOP.
         /// </summary>
         private void finishButton_Click(object sender, RoutedEventArgs e)
         {   
@@ -439,6 +438,7 @@ namespace co_zpracování
             //taky zde nastav, aby to dobehlo a nezapinalo timer v TimerClick funkci.
             dokoncit = true;
             aktualizacePrvku = true;
+            if (timer.IsEnabled) stopButton_Click(sender, e);
         }
 
         private void MenuItem_Click(object sender, RoutedEventArgs e)

@@ -64,6 +64,7 @@ namespace co_zpracování
 
 			// A missing row in setdom.uloha makes ExecuteScalar return null, and that is reported
 			// as a task not set up in Oracle.
+			ConnOpen();
 			string sUloha = sqlComm.ExecuteScalar()?.ToString();
 			if (sUloha == null)
 			{

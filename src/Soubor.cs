@@ -210,10 +210,10 @@ namespace co_zpracování
                 path = GFiles[0];
                 foreach (var file in GFiles)
                 {
-                    // The candidate starts as the first entry whether or not it has a log, and is
-                    // replaced only by a newer file without one. For that reason it must be
-                    // checked again after the loop.
-                    if (GetDatum(file) > GetDatum(path) && !File.Exists(Path.Combine(AdrNezprac, string.Format(Path.GetFileNameWithoutExtension(file) + ".slot"))))
+                    // The candidate starts as the first entry whether or not it has a log. A file
+                    // without a log replaces it when it is newer or when the candidate has a log,
+                    // so it has a log after the loop only when every file has one.
+                    if ((GetDatum(file) > GetDatum(path) || File.Exists(Path.Combine(AdrNezprac, string.Format(Path.GetFileNameWithoutExtension(path) + ".slot")))) && !File.Exists(Path.Combine(AdrNezprac, string.Format(Path.GetFileNameWithoutExtension(file) + ".slot"))))
                         path = file;
                 }
 
@@ -227,7 +227,7 @@ namespace co_zpracování
                         path = GFiles2[0];
                         foreach (var file in GFiles2)
                         {
-                            if (GetDatum(file) > GetDatum(path) && !File.Exists(Path.Combine(AdrNezprac, string.Format(Path.GetFileNameWithoutExtension(file) + ".slot"))))
+                            if ((GetDatum(file) > GetDatum(path) || File.Exists(Path.Combine(AdrNezprac, string.Format(Path.GetFileNameWithoutExtension(path) + ".slot")))) && !File.Exists(Path.Combine(AdrNezprac, string.Format(Path.GetFileNameWithoutExtension(file) + ".slot"))))
                                 path = file;
                         }
 
@@ -243,7 +243,7 @@ namespace co_zpracování
                                 path = GFiles3[0];
                                 foreach (var file in GFiles3)
                                 {
-                                    if (GetDatum(file) > GetDatum(path) && !File.Exists(Path.Combine(AdrNezprac, string.Format(Path.GetFileNameWithoutExtension(file) + ".slot"))))
+                                    if ((GetDatum(file) > GetDatum(path) || File.Exists(Path.Combine(AdrNezprac, string.Format(Path.GetFileNameWithoutExtension(path) + ".slot")))) && !File.Exists(Path.Combine(AdrNezprac, string.Format(Path.GetFileNameWithoutExtension(file) + ".slot"))))
                                         path = file;
                                 }
 
@@ -273,7 +273,7 @@ namespace co_zpracování
                             path = GFiles3[0];
                             foreach (var file in GFiles3)
                             {
-                                if (GetDatum(file) > GetDatum(path) && !File.Exists(Path.Combine(AdrNezprac, string.Format(Path.GetFileNameWithoutExtension(file) + ".slot"))))
+                                if ((GetDatum(file) > GetDatum(path) || File.Exists(Path.Combine(AdrNezprac, string.Format(Path.GetFileNameWithoutExtension(path) + ".slot")))) && !File.Exists(Path.Combine(AdrNezprac, string.Format(Path.GetFileNameWithoutExtension(file) + ".slot"))))
                                     path = file;
                             }
 
@@ -306,7 +306,7 @@ namespace co_zpracování
                     path = GFiles2[0];
                     foreach (var file in GFiles2)
                     {
-                        if (GetDatum(file) > GetDatum(path) && !File.Exists(Path.Combine(AdrNezprac, string.Format(Path.GetFileNameWithoutExtension(file) + ".slot"))))
+                        if ((GetDatum(file) > GetDatum(path) || File.Exists(Path.Combine(AdrNezprac, string.Format(Path.GetFileNameWithoutExtension(path) + ".slot")))) && !File.Exists(Path.Combine(AdrNezprac, string.Format(Path.GetFileNameWithoutExtension(file) + ".slot"))))
                             path = file;
                     }
 
@@ -320,7 +320,7 @@ namespace co_zpracování
                             path = GFiles3[0];
                             foreach (string file in GFiles3)
                             {
-                                if (GetDatum(file) > GetDatum(path) && !File.Exists(Path.Combine(AdrNezprac, string.Format(Path.GetFileNameWithoutExtension(file) + ".slot"))))
+                                if ((GetDatum(file) > GetDatum(path) || File.Exists(Path.Combine(AdrNezprac, string.Format(Path.GetFileNameWithoutExtension(path) + ".slot")))) && !File.Exists(Path.Combine(AdrNezprac, string.Format(Path.GetFileNameWithoutExtension(file) + ".slot"))))
                                     path = file;
                             }
 
@@ -348,7 +348,7 @@ namespace co_zpracování
                         path = GFiles3[0];
                         foreach (var file in GFiles3)
                         {
-                            if (GetDatum(file) > GetDatum(path) && !File.Exists(Path.Combine(AdrNezprac, string.Format(Path.GetFileNameWithoutExtension(file) + ".slot"))))
+                            if ((GetDatum(file) > GetDatum(path) || File.Exists(Path.Combine(AdrNezprac, string.Format(Path.GetFileNameWithoutExtension(path) + ".slot")))) && !File.Exists(Path.Combine(AdrNezprac, string.Format(Path.GetFileNameWithoutExtension(file) + ".slot"))))
                                 path = file;
                         }
 
@@ -418,8 +418,7 @@ namespace co_zpracování
 
         public RoleEnum GetRole()
         {
-            string[] slozky = GetSlozkyUlohy(AdrZdroj);
-            return GetRole(slozky[5]);
+            return GetRole(AdrZdroj);
         }
 
         /// <summary>
@@ -548,7 +547,7 @@ namespace co_zpracování
                 // up.
                 sw.WriteLine(string.Format("({0}) nastala chyba: {1}", DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss"), ex.Message));
             }
-            Progress.Report(new Status(string.Format("{0} - při zpracování došlo k chybě (" + ex.Message + "), přesouvám do {1}.", GetSoubor(AdresaSouboru), AdrNezprac), "red"));
+            Progress.Report(new Status(string.Format("{0} - při zpracování došlo k chybě ({2}), přesouvám do {1}.", GetSoubor(AdresaSouboru), AdrNezprac, ex.Message), "red"));
         }
     }
 }

@@ -4,6 +4,7 @@ using System.Text;
 using Oracle.ManagedDataAccess.Client;
 using System.Data.OleDb;
 using System.IO;
+using System.Globalization;
 using Ionic.Zip;
 using System.Security.Cryptography;
 using Microsoft.VisualBasic;
@@ -458,10 +459,9 @@ namespace co_zpracování
                             if (formZahajen)
                             {
                                 DateTime startMinus30 = startSessionCas.AddSeconds(-30);
-                                // The DataTable filter compares against startSessionCas rendered
-                                // as text, so the match depends on the current culture's date
-                                // format.
-                                string filtr = $"PK = '{PK}' AND ({"DATUMODSYSTEMOVE"} = '#{startSessionCas}#' OR {"DATUMODSYSTEMOVE"} < '#{startSessionCas}#')";
+                                // The DataTable filter takes startSessionCas as a date literal
+                                // in the invariant format that the expression parser reads.
+                                string filtr = $"PK = '{PK}' AND ({"DATUMODSYSTEMOVE"} = #{startSessionCas.ToString(CultureInfo.InvariantCulture)}# OR {"DATUMODSYSTEMOVE"} < #{startSessionCas.ToString(CultureInfo.InvariantCulture)}#)";
                                 var selected = dtKontakty.Select(filtr, "DATUMODSYSTEMOVE DESC");
                                 if ((selected.Length != 0) && (Convert.ToDateTime(selected[0]["DATUMODSYSTEMOVE"]) >= startMinus30))
                                 {
@@ -738,7 +738,7 @@ namespace co_zpracování
                         if (formZahajen)
                         {
                             DateTime startMinus30 = startSessionCas.AddSeconds(-30);
-                            string filtr = $"PK = '{PK}' AND ({"DATUMODSYSTEMOVE"} = '#{startSessionCas}#' OR {"DATUMODSYSTEMOVE"} < '#{startSessionCas}#')";
+                            string filtr = $"PK = '{PK}' AND ({"DATUMODSYSTEMOVE"} = #{startSessionCas.ToString(CultureInfo.InvariantCulture)}# OR {"DATUMODSYSTEMOVE"} < #{startSessionCas.ToString(CultureInfo.InvariantCulture)}#)";
                             var selected = dtKontakty.Select(filtr, "DATUMODSYSTEMOVE DESC");
                             if ((selected.Length != 0) && (Convert.ToDateTime(selected[0]["DATUMODSYSTEMOVE"]) >= startMinus30))
                             {
@@ -917,8 +917,9 @@ namespace co_zpracování
             // and reused for later packages.
             if (!IsolatedStorage.ExistujeSoubor("MDB"))
             {
-                HesloMDB hesloMDB = new HesloMDB();
-                bool? vysledek = hesloMDB.ShowDialog();
+                // The dialog is created and shown on the UI thread, since this runs on a pool thread.
+                HesloMDB hesloMDB = null;
+                bool? vysledek = System.Windows.Application.Current.Dispatcher.Invoke(() => (hesloMDB = new HesloMDB()).ShowDialog());
                 if (vysledek == true)
                 {
                     IsolatedStorage.ZapisSoubor("MDB", Krypt.Kryptuj(hesloMDB.Heslo));
@@ -1025,13 +1026,11 @@ namespace co_zpracování
 
         /// <summary>
         /// This is the variant used by ZpracujSoubor. It adds cancellation checks and package
-        /// moving, and it reads the Access rows for the fixed task in Uloha2 instead of the Uloha
-        /// argument.
+        /// moving.
         /// </summary>
         public static void ZpracujPaginy(string soubor, int Rok, byte Kvartal, string Uloha, RoleEnum Role, Kraje Kraj, string TazSoubor, Pagina orDbPagina,
             string TabPaginaNazev, Kontakty orDbKontakt, string TabKontaktNazev, string id, string password, CancellationToken Zastavit, IProgress<Status> Progress, Soubor Adresar, string AdresaSouboru)
         {
-            string Uloha2 = "ISD";
             string nazevSouboru = Soubor.GetSoubor(AdresaSouboru);
             orDbPagina.VytvoritTabulku(TabPaginaNazev);
             orDbKontakt.VytvoritTabulku(TabKontaktNazev);
@@ -1055,29 +1054,29 @@ namespace co_zpracování
 
             if (!IsolatedStorage.ExistujeSoubor("MDB"))
             {
-                HesloMDB hesloMDB = new HesloMDB();
-                bool? vysledek = hesloMDB.ShowDialog();
+                // The dialog is created and shown on the UI thread, since this runs on a pool thread.
+                HesloMDB hesloMDB = null;
+                bool? vysledek = System.Windows.Application.Current.Dispatcher.Invoke(() => (hesloMDB = new HesloMDB()).ShowDialog());
                 if (vysledek == true)
                 {
                     IsolatedStorage.ZapisSoubor("MDB", Krypt.Kryptuj(hesloMDB.Heslo));
                 }
                 else
                 {
-                    // When the password dialog is declined, the package is moved. The call that
-                    // follows throws only if cancellation has been requested; otherwise processing
-                    // goes on to the connection step.
+                    // When the password dialog is declined, the package is moved and the run
+                    // stops as if cancelled.
                     Adresar.MoveFile(AdresaSouboru, Progress);
-                    Zastavit.ThrowIfCancellationRequested();
+                    throw new OperationCanceledException(Zastavit);
                 }
             }
 
             string conStr = $@"Provider=Microsoft.Jet.OLEDB.4.0;Data Source=""{pag}"";Jet OLEDB:Database Password={Krypt.Dekryptuj(IsolatedStorage.CtiSoubor("MDB"))};";
-            // Uloha2 is a constant, so the value inserted into this SQL is never taken from input.
-            string cmdStr = $@"SELECT VAL(IIF([Pagina]<9999,[Okres] & '0' & [Pagina], [Okres] & [Pagina])) AS PK,  CisBytu, CisObec, ID_VyslSetr, ID_VyslSetr_Pred, Modul, NazObec, ObdZar, OsobniCislo, PocClenDom, PocDom, PosNav, Right(Poznamka,2000) As Poznamka, RefRok, RefObd, SO, TazSoubor, Vlna, VyslHD1, VyslHD2 FROM Pagina WHERE Uloha='{Uloha2}';";
+            string cmdStr = $@"SELECT VAL(IIF([Pagina]<9999,[Okres] & '0' & [Pagina], [Okres] & [Pagina])) AS PK,  CisBytu, CisObec, ID_VyslSetr, ID_VyslSetr_Pred, Modul, NazObec, ObdZar, OsobniCislo, PocClenDom, PocDom, PosNav, Right(Poznamka,2000) As Poznamka, RefRok, RefObd, SO, TazSoubor, Vlna, VyslHD1, VyslHD2 FROM Pagina WHERE Uloha=?;";
 
             DataTable dtPaginaAccess = Pagina.GetDt();
             using (OleDbDataAdapter adapter = new OleDbDataAdapter(cmdStr, conStr))
             {
+                adapter.SelectCommand.Parameters.AddWithValue("Uloha", Uloha);
                 adapter.Fill(dtPaginaAccess);
             }
 
@@ -1142,10 +1141,11 @@ namespace co_zpracování
             }
 
 
-            cmdStr = $@"SELECT VAL(IIF([Pagina]<9999,[Okres] & '0' & [Pagina], [Okres] & [Pagina])) AS PK, PorKont, DatumOdSkutecne, DatumDoSkutecne, DatumOdSystemove, DatumDoSystemove, DatumDalsiSchuzka, ID_VyslSetr, ID_Akce, OsobniCislo, Right(Poznamka,2000) As Poznamka, Dalkove, Zobrazit FROM Kontakt WHERE Uloha='{Uloha2}' And Okres<>0;";
+            cmdStr = $@"SELECT VAL(IIF([Pagina]<9999,[Okres] & '0' & [Pagina], [Okres] & [Pagina])) AS PK, PorKont, DatumOdSkutecne, DatumDoSkutecne, DatumOdSystemove, DatumDoSystemove, DatumDalsiSchuzka, ID_VyslSetr, ID_Akce, OsobniCislo, Right(Poznamka,2000) As Poznamka, Dalkove, Zobrazit FROM Kontakt WHERE Uloha=? And Okres<>0;";
             DataTable dtKontaktAccess = Kontakty.GetDt();
             using (OleDbDataAdapter adapter = new OleDbDataAdapter(cmdStr, conStr))
             {
+                adapter.SelectCommand.Parameters.AddWithValue("Uloha", Uloha);
                 adapter.Fill(dtKontaktAccess);
             }
 

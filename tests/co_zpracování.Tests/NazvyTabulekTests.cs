@@ -26,7 +26,7 @@ namespace co_zpracování.Tests
             }
             string N(int rok, byte kvartal, RoleEnum role = RoleEnum.Tazatel) => nazev(uloha, rok, kvartal, role);
             string Ocekavany(string obdobi, string suffix = "_T") => $"{prefix}{obdobi}_{trida}{suffix}";
-            db.ConnOpen();
+            // bez ConnOpen: nová instance si spojení otevře sama
 
             // čtvrtletí s vlastním obdobím: q a p přidají čtvrtletí, r jen rok
             Assert.Equal(Ocekavany("211"), N(2021, 1));

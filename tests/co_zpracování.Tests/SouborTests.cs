@@ -36,6 +36,7 @@ namespace co_zpracování.Tests
             Balik(_s.AdrNezprac, "20230405000000", "slog");
             string slogcr = Balik(_s.AdrNezprac, "20230401000000", "slogcr");
             Assert.Equal(slogcr, _s.HledejSoubor());
+            Assert.Equal(RoleEnum.SprávceČR, new Soubor { AdrZdroj = slogcr }.GetRole());
         }
 
         [Fact]
@@ -43,6 +44,9 @@ namespace co_zpracování.Tests
         {
             string slo = Balik(_s.AdrNezprac, "20230401000000", "slo");
             Log(Balik(_s.AdrNezprac, "20230402000000", "slog"));
+            // novější balíky s logem, ať jsou v seznamu kdekoli
+            foreach (string cas in new[] { "20230403000000", "20230404000000", "20230405000000", "20230406000000" })
+                Log(Balik(_s.AdrNezprac, cas, "slo"));
             Assert.Equal(slo, _s.HledejSoubor());
 
             // všechny mají log: bere se nejnovější ze zdroje
