@@ -1064,9 +1064,11 @@ namespace co_zpracování
                 else
                 {
                     // When the password dialog is declined, the package is moved and the run
-                    // stops as if cancelled.
+                    // stops: cancelled when STOP was pressed, otherwise with the missing password
+                    // file, as in the variant above.
                     Adresar.MoveFile(AdresaSouboru, Progress);
-                    throw new OperationCanceledException(Zastavit);
+                    Zastavit.ThrowIfCancellationRequested();
+                    throw new FileNotFoundException("Šifrovaný soubor s heslem pro MDB souboty kontaktů nebyl nalezen.");
                 }
             }
 
