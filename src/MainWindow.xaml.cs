@@ -91,7 +91,7 @@ namespace co_zpracování
             if (!int.TryParse(TextBox_PocetAsync.Text, out pocetAsync) || pocetAsync == 0)
             {
                 pocetAsync = 5;
-            } else pocetAsync = Convert.ToInt32(TextBox_PocetAsync.Text);
+            }
             try
             {
                 //Zastaví se timer, aby mezitím nedošlo k druhému pokusu o zpracování.
@@ -260,7 +260,6 @@ namespace co_zpracování
             if (!int.TryParse(TextBox_PocetAsync.Text, out pocetAsync) || pocetAsync == 0) {
                 pocetAsync = 5;
             }
-            else pocetAsync = Convert.ToInt32(TextBox_PocetAsync.Text);
             try
             {
                 Microsoft.Win32.OpenFileDialog ofd = new Microsoft.Win32.OpenFileDialog();
