@@ -96,7 +96,6 @@ namespace co_zpracování
                 orDbAudittrail.VytvoritTabulku(TabAudittrailNazev);
                 orDbAudittrailChyba.VytvoritTabulku(TabAudittrailChybaNazev);
 
-                string AdtCesta = Path.Combine(adresaSouboru, $"{Uloha}.adt");
                 string[] Audittraily = Directory.GetFiles(adresaSouboru, "*.adt");
 
                 // The contact table is loaded once and shared by every parallel parser, which only
@@ -220,8 +219,6 @@ namespace co_zpracování
         {
             await Task.Run(() =>
             {
-                string nazevSouboru = co_zpracování.Soubor.GetSoubor(AdresaSouboru);
-
                 DataTable dtAudittrail = Audittrail.GetDt();
                 DataTable dtAudittrailChyba = AudittrailChyba.GetDt();
                 
@@ -258,9 +255,6 @@ namespace co_zpracování
                 DateTime EnterBlokCas = DateTime.Now;
                 TimeSpan? fieldCas = null;
                 string[] dta;
-
-                // The line count is read here but not used further in this method.
-                int PocetRadku = File.ReadAllLines(adtCesta).Length;
 
                 // Logs are read as Windows-1250 text, comma-separated, with quoted fields allowed
                 // to contain commas.
@@ -461,7 +455,7 @@ namespace co_zpracování
                                 DateTime startMinus30 = startSessionCas.AddSeconds(-30);
                                 // The DataTable filter takes startSessionCas as a date literal
                                 // in the invariant format that the expression parser reads.
-                                string filtr = $"PK = '{PK}' AND ({"DATUMODSYSTEMOVE"} = #{startSessionCas.ToString(CultureInfo.InvariantCulture)}# OR {"DATUMODSYSTEMOVE"} < #{startSessionCas.ToString(CultureInfo.InvariantCulture)}#)";
+                                string filtr = $"PK = '{PK}' AND (DATUMODSYSTEMOVE = #{startSessionCas.ToString(CultureInfo.InvariantCulture)}# OR DATUMODSYSTEMOVE < #{startSessionCas.ToString(CultureInfo.InvariantCulture)}#)";
                                 var selected = dtKontakty.Select(filtr, "DATUMODSYSTEMOVE DESC");
                                 if ((selected.Length != 0) && (Convert.ToDateTime(selected[0]["DATUMODSYSTEMOVE"]) >= startMinus30))
                                 {
@@ -494,7 +488,7 @@ namespace co_zpracování
                             {
                                 RozdilCasu = new TimeSpan();
                             }
-                            Audittrail_Vlozit(ref dtAudittrail, Radek, Soubor, PK, PorKont, System.Convert.ToDateTime(fields[0]), System.TimeSpan.Parse(Convert.ToString(RozdilCasu)), akce, ID_Form, hodnota, hodnota_puvodni, field, status, pricinaAkce, poznamka, paralelni, prikaz, fieldCas);
+                            Audittrail_Vlozit(ref dtAudittrail, Radek, Soubor, PK, PorKont, System.Convert.ToDateTime(fields[0]), RozdilCasu.Value, akce, ID_Form, hodnota, hodnota_puvodni, field, status, pricinaAkce, poznamka, paralelni, prikaz, fieldCas);
 
                             // startSessionCas is updated only after the Start Session row is
                             // inserted, so the lookup above always uses the start of the session
@@ -579,8 +573,6 @@ namespace co_zpracování
             DateTime EnterBlokCas = DateTime.Now;
             TimeSpan? fieldCas = null;
             string[] dta; //data rozdělená podle :
-
-            int PocetRadku = File.ReadAllLines(adtCesta).Length;
 
             using (TextFieldParser parser = new TextFieldParser(adtCesta, System.Text.Encoding.GetEncoding(1250)))
             {
@@ -738,7 +730,7 @@ namespace co_zpracování
                         if (formZahajen)
                         {
                             DateTime startMinus30 = startSessionCas.AddSeconds(-30);
-                            string filtr = $"PK = '{PK}' AND ({"DATUMODSYSTEMOVE"} = #{startSessionCas.ToString(CultureInfo.InvariantCulture)}# OR {"DATUMODSYSTEMOVE"} < #{startSessionCas.ToString(CultureInfo.InvariantCulture)}#)";
+                            string filtr = $"PK = '{PK}' AND (DATUMODSYSTEMOVE = #{startSessionCas.ToString(CultureInfo.InvariantCulture)}# OR DATUMODSYSTEMOVE < #{startSessionCas.ToString(CultureInfo.InvariantCulture)}#)";
                             var selected = dtKontakty.Select(filtr, "DATUMODSYSTEMOVE DESC");
                             if ((selected.Length != 0) && (Convert.ToDateTime(selected[0]["DATUMODSYSTEMOVE"]) >= startMinus30))
                             {
@@ -764,7 +756,7 @@ namespace co_zpracování
                         {
                             RozdilCasu = new TimeSpan();
                         }
-                        Audittrail_Vlozit(ref dtAudittrail, Radek, Soubor, PK, PorKont, System.Convert.ToDateTime(fields[0]), System.TimeSpan.Parse(Convert.ToString(RozdilCasu)), akce, ID_Form, hodnota, hodnota_puvodni, field, status, pricinaAkce, poznamka, paralelni, prikaz, fieldCas);
+                        Audittrail_Vlozit(ref dtAudittrail, Radek, Soubor, PK, PorKont, System.Convert.ToDateTime(fields[0]), RozdilCasu.Value, akce, ID_Form, hodnota, hodnota_puvodni, field, status, pricinaAkce, poznamka, paralelni, prikaz, fieldCas);
 
                         if (sporovyPar) //Start Session
                         {
@@ -805,18 +797,6 @@ namespace co_zpracování
             ro1["PK"] = Interaction.IIf(PK != null, PK, DBNull.Value);
             ro1["PorKont"] = Interaction.IIf(PorKont != null, PorKont, DBNull.Value);
             ro1["Datum_Cas"] = Convert.ToString(Datum_cas);
-            string rozdilCasu;
-            // A negative gap, which happens when the log clock steps back, is written with a
-            // leading minus and absolute parts. For example, -1.5 s gives "-0 0:0:1.500".
-            if (RozdilCasu.Ticks >= 0)
-            {
-                rozdilCasu = $"{RozdilCasu.Days} {RozdilCasu.Hours}:{RozdilCasu.Minutes}:{RozdilCasu.Seconds}.{RozdilCasu.Milliseconds}";
-            }
-            else
-            {
-                rozdilCasu = $"-{Math.Abs(RozdilCasu.Days)} {Math.Abs(RozdilCasu.Hours)}:{Math.Abs(RozdilCasu.Minutes)}:{Math.Abs(RozdilCasu.Seconds)}.{Math.Abs(RozdilCasu.Milliseconds)}";
-            }
-
             // The column receives the TimeSpan value itself.
             ro1["RozdilCasu"] = RozdilCasu;
             ro1["Akce"] = Interaction.IIf(Akce != null, Akce, DBNull.Value);
@@ -1031,7 +1011,6 @@ namespace co_zpracování
         public static void ZpracujPaginy(string soubor, int Rok, byte Kvartal, string Uloha, RoleEnum Role, Kraje Kraj, string TazSoubor, Pagina orDbPagina,
             string TabPaginaNazev, Kontakty orDbKontakt, string TabKontaktNazev, string id, string password, CancellationToken Zastavit, IProgress<Status> Progress, Soubor Adresar, string AdresaSouboru)
         {
-            string nazevSouboru = Soubor.GetSoubor(AdresaSouboru);
             orDbPagina.VytvoritTabulku(TabPaginaNazev);
             orDbKontakt.VytvoritTabulku(TabKontaktNazev);
 
