@@ -165,7 +165,7 @@ namespace co_zpracování
         public static DataTable GetDt()
         {
             DataTable dt = new DataTable();
-            dt.TableName = String.Format("Kontakt");
+            dt.TableName = "Kontakt";
 
             dt.Columns.Add("PK", System.Type.GetType("System.Double"));
             dt.Columns.Add("PorKont", System.Type.GetType("System.Int16"));
@@ -403,13 +403,10 @@ namespace co_zpracování
                 "INNER JOIN setdom.ciselnik_vysledku ON setdom.{0}.ID_AKCE = ciselnik_vysledku.ID " +
                 "WHERE ciselnik_vysledku.VSTUPDODOTAZNIKU = 1", OveritNazevTabulky(NazevTabulky));
             DataTable ziskanaDT = new DataTable();
-            using (OracleCommand OraSelectCMD = new OracleCommand(sqlGetData))
+            using (OracleDataAdapter OraDA = new OracleDataAdapter(sqlGetData, conn))
             {
-                using (OracleDataAdapter OraDA = new OracleDataAdapter(sqlGetData, conn))
-                {
-                    // Fill opens a closed connection itself and closes it again afterwards.
-                    OraDA.Fill(ziskanaDT);
-                }
+                // Fill opens a closed connection itself and closes it again afterwards.
+                OraDA.Fill(ziskanaDT);
             }
             return ziskanaDT;
         }
