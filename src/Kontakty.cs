@@ -396,7 +396,7 @@ namespace co_zpracování
         }
 
         //ostatní tématické procedury
-        public DataTable VstupDoDotazniku1(string NazevTabulky)
+        public DataTable VstupDoDotazniku(string NazevTabulky)
         {
             string sqlGetData = String.Format("SELECT setdom.{0}.PK, setdom.{0}.PORKONT, setdom.{0}.DATUMODSYSTEMOVE " +
                 "FROM setdom.{0} " +

@@ -100,7 +100,7 @@ namespace co_zpracování
 
                 // The contact table is loaded once and shared by every parallel parser, which only
                 // run Select on it.
-                DataTable dtKontakty = orDbKontakt.VstupDoDotazniku1(TabKontaktNazev);
+                DataTable dtKontakty = orDbKontakt.VstupDoDotazniku(TabKontaktNazev);
                 int posledniAdt = 0;
                 // At most pocetAsync parsers run at once. Each array slot holds the task currently
                 // using it.
@@ -541,7 +541,7 @@ namespace co_zpracování
         public static void ZpracujAdt(string adtCesta, string Soubor, Audittrail orDbAudittrail, string TabAudittrailNazev, AudittrailChyba orDbAudittrailChyba, 
             string TabAudittrailChybaNazev, Kontakty orDbKontakt, string TabKontaktNazev, CancellationToken zastavit)
         {
-            DataTable dtKontakty = orDbKontakt.VstupDoDotazniku1(TabKontaktNazev);
+            DataTable dtKontakty = orDbKontakt.VstupDoDotazniku(TabKontaktNazev);
             DataTable dtAudittrail = Audittrail.GetDt();
             DataTable dtAudittrailChyba = AudittrailChyba.GetDt();
 

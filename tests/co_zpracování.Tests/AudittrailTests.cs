@@ -44,7 +44,7 @@ namespace co_zpracování.Tests
         {
             string cesta = Path.Combine(_slozka, "ISD.adt");
             File.WriteAllText(cesta, adt, Encoding.GetEncoding(1250));
-            DataTable dtKontakty = _kontakty.VstupDoDotazniku1(_tabKontakty);
+            DataTable dtKontakty = _kontakty.VstupDoDotazniku(_tabKontakty);
             _audittrail.SmazatData(_tabAudittrail, AdtSoubor);
             _chyby.SmazatData(_tabChyby, AdtSoubor);
             return Zpracovani.ZpracujAdt(cesta, AdtSoubor, _audittrail, _tabAudittrail, _chyby, _tabChyby, _kontakty, _tabKontakty,

@@ -51,7 +51,7 @@ namespace co_zpracování.Tests
             Databaze.PridatKontakt(dtKontakty, 120002, 1, new DateTime(2023, 4, 1, 11, 0, 0), 1);
             _kontakty.UlozData(tabKontakty, ref dtKontakty);
 
-            DataTable dt = _kontakty.VstupDoDotazniku1(tabKontakty);
+            DataTable dt = _kontakty.VstupDoDotazniku(tabKontakty);
 
             Assert.Equal(3, dt.Columns.Count);
             Assert.Equal(new[] { "120001/1/09:00", "120002/1/11:00" },
