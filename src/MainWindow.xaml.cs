@@ -42,7 +42,7 @@ namespace co_zpracování
             aktualizacePrvku = false;
             timer.Tick += new EventHandler(TimerClick);
             //interval 'timer' je nastaven v TimerClick na 0 hodin 5 minut 0 sekund
-            timer.Interval = new TimeSpan(0, 0, 0);
+            timer.Interval = TimeSpan.Zero;
             //ověřuje se, zda existuje soubor 'MDB'
             if (!IsolatedStorage.ExistujeSoubor("MDB"))
             {
@@ -65,7 +65,7 @@ namespace co_zpracování
             // A zero interval marks the first tick after the cycle starts, or a tick that follows
             // a run that found a file; the timer fires at once, and then the interval becomes five
             // minutes.
-            if (timer.Interval == new TimeSpan(0, 0, 0)){
+            if (timer.Interval == TimeSpan.Zero){
                 //nastaví se pětiminutový interval.
                 timer.Interval = new TimeSpan(0, 5, 0);
             }
@@ -134,7 +134,7 @@ namespace co_zpracování
                 //Zrusi se 'zastavit', ktery je spojen s tlačítkem STOP.
                 zastavit.Dispose();
                 //pokud byl soubor nalezen, další pokus proběhne hned
-                if (s1.AdrSouboru != "") timer.Interval = new TimeSpan(0, 0, 0);
+                if (s1.AdrSouboru != "") timer.Interval = TimeSpan.Zero;
                 TextBox_PocetAsync.IsReadOnly = false;
                 dokoncit = false;
                 //provedou se jen tehdy, když to nikdo nestihne dřív v tlačítku STOP.
@@ -220,7 +220,7 @@ namespace co_zpracování
                 // START run the finally block of startButton_Click resets them.
                 if (timer.IsEnabled)
                 {
-                    timer.Interval = new TimeSpan(0, 0, 0);
+                    timer.Interval = TimeSpan.Zero;
                     timer.Stop();
                     stopButton.IsEnabled = false;
                     finishButton.IsEnabled = false;
