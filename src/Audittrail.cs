@@ -408,7 +408,7 @@ namespace co_zpracování
 		public static OracleParameter GetParametrSloupec_Field_Cas()
 		{
 			// The source column is Field_Cas, matching GetDt.
-			return new OracleParameter("pField_Casu", OracleDbType.IntervalDS, 0, "Field_Cas");
+			return new OracleParameter("pField_Cas", OracleDbType.IntervalDS, 0, "Field_Cas");
 		}
 
 
